@@ -79,9 +79,6 @@ namespace RennoRex
                     {
                         ParamManager.m_strHardVersionVersion = "";
                         ParamManager.m_strHardVersionVersion = String.Join<char>("", sz2);
-                        // The value read from the reply is overwritten, so callers always get this
-                        // fixed string.
-                        ParamManager.m_strHardVersionVersion = "V1.0_20210722";
                     }
                 }
             }

@@ -265,7 +265,6 @@ namespace RennoRex
             ParamManager.m_nCurChNum = nchnum;
             // The channel is passed to the library before the worker thread starts reading.
             LoadDll.Adgraber_SetCHNum(ParamManager.m_nCurChNum);
-            ParamManager.m_bStopTest = false;
 
             DateTime tStart = DateTime.Now;
             // Waits up to 5 s for an earlier worker to set m_bStopRun, then starts anyway.
@@ -277,6 +276,8 @@ namespace RennoRex
                     break;
                 }
             }
+
+            ParamManager.m_bStopTest = false;
 
             System.Threading.Thread oThrdData = new System.Threading.Thread(new System.Threading.ThreadStart(Aquirefun.Calibration.ThreadReadCheckData));
             oThrdData.IsBackground = true;
@@ -323,7 +324,6 @@ namespace RennoRex
             ParamManager.m_nCurChNum = nChnum;
             LoadDll.Adgraber_SetCHNum(ParamManager.m_nCurChNum);
             ParamManager.m_bDataOK = false;
-            ParamManager.m_bStopTest = false;
             DateTime tStart = DateTime.Now;
             while (!ParamManager.m_bStopRun)
             {
@@ -333,6 +333,8 @@ namespace RennoRex
                     break;
                 }
             }
+
+            ParamManager.m_bStopTest = false;
 
             System.Threading.Thread oThrdData = new System.Threading.Thread(new System.Threading.ThreadStart(Aquirefun.Calibration.ThreadSoftCalTestData));
             oThrdData.IsBackground = true;
@@ -348,14 +350,6 @@ namespace RennoRex
             {
                 return;
             }
-            // Checks the channel that was current before the enabled scan, not the one chosen
-            // below.
-            if (ParamManager.m_nPeakCount[ParamManager.m_nCurChNum] == 0)
-            {
-                MessageBox.Show("没有进行校准，无法运行!");
-                return;
-            }
-
             if (!ParamManager.m_bChEnabled[0] && !ParamManager.m_bChEnabled[1] && !ParamManager.m_bChEnabled[2] &&
                 !ParamManager.m_bChEnabled[3] && !ParamManager.m_bChEnabled[5] && !ParamManager.m_bChEnabled[6]
                 && !ParamManager.m_bChEnabled[7] && !ParamManager.m_bChEnabled[4])
@@ -375,13 +369,18 @@ namespace RennoRex
                 }
             }
 
+            if (ParamManager.m_nPeakCount[nChNum] == 0)
+            {
+                MessageBox.Show("没有进行校准，无法运行!");
+                return;
+            }
+
             if (nCount == 1)
             {
                 //fbg单通道计算方法
                 ParamManager.m_nCurChNum = nChNum;
 
                 ParamManager.m_bDataOK = false;
-                ParamManager.m_bStopTest = false;
                 DateTime tStart = DateTime.Now;
                 while (!ParamManager.m_bStopRun)
                 {
@@ -391,6 +390,8 @@ namespace RennoRex
                         break;
                     }
                 }
+
+                ParamManager.m_bStopTest = false;
 
                 System.Threading.Thread oThrdData = new System.Threading.Thread(new System.Threading.ThreadStart(Aquirefun.Calibration.ThreadSoftCalTestData));
                 oThrdData.IsBackground = true;
@@ -400,7 +401,6 @@ namespace RennoRex
             {
                 //fbg多通道运行方法
                 ParamManager.m_bDataOK = false;
-                ParamManager.m_bStopTest = false;
                 DateTime tStart = DateTime.Now;
                 while (!ParamManager.m_bStopRun)
                 {
@@ -410,6 +410,8 @@ namespace RennoRex
                         break;
                     }
                 }
+
+                ParamManager.m_bStopTest = false;
 
                 System.Threading.Thread oThrdData = new System.Threading.Thread(new System.Threading.ThreadStart(Aquirefun.Calibration.ThreadSoftCalTestMutilData));
                 oThrdData.IsBackground = true;

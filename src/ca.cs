@@ -360,6 +360,7 @@ namespace RennoRex
 		/// </summary>
 		public void ThreadSoftCalTestData()
 		{
+			ParamManager.m_bStopRun = false;
 			this.SoftCalWaveStart();
 			for (;;)
 			{
@@ -376,7 +377,6 @@ namespace RennoRex
 					else if (ParamManager.m_bStopTest)
 					{
 						LoadDll.Adgraber_Stop();
-						ParamManager.m_bStopRun = false;
 						break;
 					}
 				}
@@ -428,7 +428,7 @@ namespace RennoRex
 				}
 			}
 			LoadDll.Adgraber_Stop();
-			ParamManager.m_bStopRun = false;
+			ParamManager.m_bStopRun = true;
 		}
 
 		public void ThreadSoftCalTestMutilData()
@@ -464,11 +464,10 @@ namespace RennoRex
 								return;
 							}
 						}
-						// On timeout the channel is skipped and the loop moves on without
-						// advancing past it, because continue does not reach the nchnum++ at the
-						// bottom, so the same channel is tried again.
+						// On timeout the channel is skipped and the loop moves on to the next one.
 						if (bTimeout)
 						{
+							nchnum++;
 							continue;
 						}
 						if (ParamManager.m_bStopTest)

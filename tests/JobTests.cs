@@ -33,7 +33,6 @@ namespace RennoRex.Tests
                 RennoRexDll.RCData_SetFBInfo(0, 0, new int[0], true);
                 RennoRexDll.RCData_StartCheck(0);
                 rig.NextCheckData();
-                rig.Stop();
                 Assert.Equal(0, nOldCalls);
             }
         }
@@ -74,7 +73,6 @@ namespace RennoRex.Tests
                 RennoRexDll.RCData_SetFBInfo(2, 0, new int[0], true);
                 RennoRexDll.RCData_StartCheck(2);
                 rig.NextCheckData();
-                rig.Stop();
                 // The stand-in's frame header echoes channel, delay and pulse width.
                 byte[] byRecv = (byte[])Rig.Internal("ParamManager", "dataRecv");
                 Assert.Equal(new[] { 2, 7, 12 }, new[] { System.BitConverter.ToInt32(byRecv, 0), System.BitConverter.ToInt32(byRecv, 4), System.BitConverter.ToInt32(byRecv, 8) });
@@ -104,7 +102,7 @@ namespace RennoRex.Tests
                 Assert.Equal(0, RennoRexDll.RCData_SendParamtoHard());
                 RennoRexDll.RCData_GetVersion(ref strDll, ref strHard);
                 Assert.Equal("DLL_20210723", strDll);
-                Assert.NotEmpty(strHard);
+                Assert.Equal("ADGraber-stub01", strHard);
             }
         }
 
@@ -116,7 +114,6 @@ namespace RennoRex.Tests
                 RennoRexDll.RCData_SetFBInfo(3, 2, new[] { 80, 20 }, true);
                 RennoRexDll.RCData_StartRun(3);
                 rig.AssertWaveLength(new[] { 150, 100 }, rig.NextWaveLength(3));
-                rig.Stop();
             }
         }
 
@@ -129,7 +126,6 @@ namespace RennoRex.Tests
                 RennoRexDll.RCData_SetMutilWaveInfo(0, new List<float> { 1549.6f, 1550.4f }, new List<int> { 100, 150 });
                 RennoRexDll.RCData_StartCheck(0);
                 double[,] dblBands = rig.NextCheckData();
-                rig.Stop();
                 Assert.InRange(dblBands[0, 20], Rig.m_fPeakVolt - 0.01, Rig.m_fPeakVolt + 0.01);
                 Assert.InRange(dblBands[1, 80], Rig.m_fPeakVolt - 0.01, Rig.m_fPeakVolt + 0.01);
                 Assert.InRange(dblBands[0, 80], 0, 1);
@@ -148,7 +144,6 @@ namespace RennoRex.Tests
                 double[,] dblBands = rig.NextCheckData();
                 Assert.InRange(dblBands[1, 50], Rig.m_fPeakVolt - 0.01, Rig.m_fPeakVolt + 0.01);
                 Assert.Equal(m_nThreeCols, rig.CalCheckData(1.0f));
-                rig.Stop();
             }
         }
 
@@ -160,7 +155,6 @@ namespace RennoRex.Tests
                 RennoRexDll.RCData_SetFBInfo(0, 3, m_nThreeCols, true);
                 RennoRexDll.RCData_StartRun(0);
                 double[] dblWave = rig.NextWaveLength(0);
-                rig.Stop();
                 rig.AssertWaveLength(m_nThreeRows, dblWave);
                 Assert.Equal(1549.60, dblWave[0], 2);
                 Assert.Equal(1550.00, dblWave[1], 2);
@@ -178,7 +172,6 @@ namespace RennoRex.Tests
                 RennoRexDll.RCData_StartRun();
                 rig.AssertWaveLength(m_nThreeRows, rig.NextWaveLength(0));
                 rig.AssertWaveLength(new[] { 125 }, rig.NextWaveLength(5));
-                rig.Stop();
             }
         }
     }

@@ -18,11 +18,11 @@ namespace RennoRex.Tests
     {
         public const float m_fPeakVolt = 3.2227f;
         readonly object m_lock = new object();
-        DateTime m_tLastCall = DateTime.MinValue;
         double[,] m_dblCheckData = null;
         int[] m_nFBPos = null;
         Dictionary<int, double[]> m_dicWaveLength = new Dictionary<int, double[]>();
         public double[] m_dblSpecX = null;
+        public int m_nCheckCount = 0;
 
         public Rig(string strGratings)
         {
@@ -42,7 +42,7 @@ namespace RennoRex.Tests
             lock (m_lock)
             {
                 m_dblCheckData = (double[,])ndata.Clone();
-                m_tLastCall = DateTime.Now;
+                m_nCheckCount++;
             }
         }
 
@@ -52,7 +52,6 @@ namespace RennoRex.Tests
             {
                 m_nFBPos = new int[nFBnum];
                 Array.Copy(FBposdata, m_nFBPos, Math.Min(nFBnum, FBposdata.Length));
-                m_tLastCall = DateTime.Now;
             }
         }
 
@@ -63,7 +62,6 @@ namespace RennoRex.Tests
                 double[] dblWave = new double[8];
                 Array.Copy(wldata, dblWave, dblWave.Length);
                 m_dicWaveLength[nchnum] = dblWave;
-                m_tLastCall = DateTime.Now;
             }
         }
 
@@ -130,35 +128,25 @@ namespace RennoRex.Tests
             }
         }
 
-        /// <summary>
-        /// Stops the worker and waits until its callbacks have ceased.
-        /// </summary>
-        public void Stop()
+        public static FieldInfo Field(string strClass, string strField)
         {
-            RennoRexDll.RCData_StopRun();
-            DateTime tStart = DateTime.Now;
-            while ((DateTime.Now - tStart).TotalSeconds < 15)
-            {
-                lock (m_lock)
-                {
-                    if ((DateTime.Now - m_tLastCall).TotalMilliseconds > 300)
-                    {
-                        return;
-                    }
-                }
-                Thread.Sleep(20);
-            }
+            Type type = typeof(RennoRexDll).Assembly.GetType("RennoRex." + strClass);
+            return type.GetField(strField, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
         }
 
         public static object Internal(string strClass, string strField)
         {
-            Type type = typeof(RennoRexDll).Assembly.GetType("RennoRex." + strClass);
-            return type.GetField(strField, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            return Field(strClass, strField).GetValue(null);
         }
 
+        /// <summary>
+        /// Stops the worker and waits until it has left, so that none of its callbacks or frames
+        /// reach the next test.
+        /// </summary>
         public void Dispose()
         {
-            Stop();
+            RennoRexDll.RCData_StopRun();
+            WaitFor(() => (bool)Internal("ParamManager", "m_bStopRun") ? "" : null, "the worker to stop");
             RennoRexDll.RCData_ReleaseSystem();
         }
     }

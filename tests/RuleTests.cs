@@ -88,7 +88,6 @@ namespace RennoRex.Tests
                 RennoRexDll.RCData_SetMutilWaveInfo(0, new List<float> { 1549.6f, 1550.4f, 1551.2f }, new List<int> { 100, 150, 200 });
                 RennoRexDll.RCData_StartCheck(0);
                 double[,] dblBands = rig.NextCheckData();
-                rig.Stop();
                 int[] nCols = { 20, 40, 60, 80 };
                 int[] nBands = { 0, 1, 1, 2 };
                 for (int i = 0; i < nCols.Length; i++)
@@ -117,7 +116,6 @@ namespace RennoRex.Tests
                 RennoRexDll.RCData_StartCheck(0);
                 Assert.Empty(rig.CalCheckData(3.5f));
                 Assert.Equal(new[] { 30, 60, 90 }, rig.CalCheckData(1.0f));
-                rig.Stop();
             }
         }
 
@@ -130,7 +128,39 @@ namespace RennoRex.Tests
                 RennoRexDll.RCData_SetFBInfo(0, 3, new[] { 20, 50, 80 }, true);
                 RennoRexDll.RCData_StartRun(0);
                 rig.AssertWaveLength(new[] { 6, 125, 243 }, rig.NextWaveLength(0));
-                rig.Stop();
+            }
+        }
+
+        [Fact]
+        public void RunOnEnabledChannelsChecksTheChannelItPicks()
+        {
+            using (Rig rig = new Rig("20:100"))
+            {
+                Rig.Field("ParamManager", "m_nCurChNum").SetValue(null, 0);
+                RennoRexDll.RCData_SetFBInfo(1, 1, new[] { 20 }, true);
+                RennoRexDll.RCData_StartRun();
+                rig.AssertWaveLength(new[] { 100 }, rig.NextWaveLength(1));
+            }
+        }
+
+        [Fact]
+        public void RunRightAfterStopCheckWaitsForTheCheckToEnd()
+        {
+            using (Rig rig = new Rig("20:100,50:125,80:150"))
+            {
+                RennoRexDll.RCData_SetFBInfo(0, 3, new[] { 20, 50, 80 }, true);
+                RennoRexDll.RCData_StartCheck(0);
+                rig.NextCheckData();
+                RennoRexDll.RCData_StopCheck();
+                RennoRexDll.RCData_StartRun(0);
+                rig.AssertWaveLength(new[] { 100, 125, 150 }, rig.NextWaveLength(0));
+                // The check worker has ended: no check data comes while the run goes on.
+                int nChecks = rig.m_nCheckCount;
+                for (int i = 0; i < 3; i++)
+                {
+                    rig.AssertWaveLength(new[] { 100, 125, 150 }, rig.NextWaveLength(0));
+                }
+                Assert.Equal(nChecks, rig.m_nCheckCount);
             }
         }
     }
