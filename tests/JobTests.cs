@@ -53,6 +53,14 @@ namespace RennoRex.Tests
                 Assert.Equal(1548.0030, dblSpecX[0], 3);
                 Assert.Equal(1549.6033, dblSpecX[100], 3);
                 Assert.Equal(1551.9939, dblSpecX[249], 3);
+
+                // 195942 - 195815 = 127 steps: floor(127 / 2) + 1 rows; 41 / 0.4 truncates to 102.
+                RennoRexDll.RCData_SetParamInfo(1530, 1531, 41);
+                RennoRexDll.RCData_GetDataSize(ref nWidth, ref nHeight);
+                RennoRexDll.RCData_GetSpecDataX(ref dblSpecX);
+                Assert.Equal(new[] { 102, 64, 64 }, new[] { nWidth, nHeight, dblSpecX.Length });
+                Assert.Equal(1530.0061, dblSpecX[0], 3);
+                Assert.Equal(1530.9906, dblSpecX[63], 3);
             }
         }
 

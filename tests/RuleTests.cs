@@ -4,28 +4,11 @@ using Xunit;
 namespace RennoRex.Tests
 {
     /// <summary>
-    /// The rules that the jobs rest on: sizes, the uninitialised state, the parameter frame, the
+    /// The rules that the jobs rest on: the uninitialised state, the parameter frame, the
     /// band split, the peak search and the Gaussian fit.
     /// </summary>
     public class RuleTests
     {
-        [Fact]
-        public void SweepRangeWithOddSpanAndFractionalWidth()
-        {
-            using (Rig rig = new Rig(null))
-            {
-                int nWidth = 0, nHeight = 0;
-                double[] dblSpecX = null;
-                // 195942 - 195815 = 127 steps: floor(127 / 2) + 1 rows; 41 / 0.4 truncates to 102.
-                RennoRexDll.RCData_SetParamInfo(1530, 1531, 41);
-                RennoRexDll.RCData_GetDataSize(ref nWidth, ref nHeight);
-                RennoRexDll.RCData_GetSpecDataX(ref dblSpecX);
-                Assert.Equal(new[] { 102, 64, 64 }, new[] { nWidth, nHeight, dblSpecX.Length });
-                Assert.Equal(1530.0061, dblSpecX[0], 3);
-                Assert.Equal(1530.9906, dblSpecX[63], 3);
-            }
-        }
-
         [Fact]
         public void CallsBeforeInitAreIgnored()
         {
