@@ -7,6 +7,7 @@ namespace RennoRex
     {
         static bool m_bInit = false;
         public static int m_nNetTime = 10;
+        static System.Threading.Thread m_oConnectThread = null;
         private RennoRexDll()
         {
 
@@ -56,6 +57,7 @@ namespace RennoRex
             System.Threading.Thread oThread = new System.Threading.Thread(updateConnect);
             oThread.IsBackground = true;
             oThread.Start();
+            m_oConnectThread = oThread;
 
             for (int i = 0; i < ParamManager.m_nTotalChNum; i++)
             {
@@ -73,8 +75,8 @@ namespace RennoRex
         }
 
         /// <summary>
-        /// Stops capture before releasing the library; clearing m_bInit also ends the connection
-        /// poll thread within about a second.
+        /// Stops capture, then clears m_bInit and waits for the connection poll thread to end
+        /// (within about a second) before releasing the library.
         /// </summary>
         public static void RCData_ReleaseSystem()
         {
@@ -84,8 +86,9 @@ namespace RennoRex
             }
             LoadDll.Adgraber_Stop();
             System.Threading.Thread.Sleep(100);
-            LoadDll.Adgraber_Release();
             m_bInit = false;
+            m_oConnectThread.Join();
+            LoadDll.Adgraber_Release();
             System.Threading.Thread.Sleep(200);
         }
 

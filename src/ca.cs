@@ -534,15 +534,15 @@ namespace RennoRex
 			byte[] data = binaryReader.ReadBytes(num);
 			// UTF-8 is chosen when the whole content decodes as UTF-8 or starts with the UTF-8
 			// byte order mark. Otherwise the result falls back to the system default encoding.
-			if (ca.IsUTF8Bytes(data) || (data[0] == 239U && data[1] == 187U && data[2] == 191U))
+			if (ca.IsUTF8Bytes(data) || (data.Length >= 3 && data[0] == 239U && data[1] == 187U && data[2] == 191U))
 			{
 				@default = Encoding.UTF8;
 			}
-			else if (data[0] == 254U && data[1] == 255U && data[2] == 0U)
+			else if (data.Length >= 3 && data[0] == 254U && data[1] == 255U && data[2] == 0U)
 			{
 				@default = Encoding.BigEndianUnicode;
 			}
-			else if (data[0] == byte.MaxValue && data[1] == 254U && data[2] == 65U)
+			else if (data.Length >= 3 && data[0] == byte.MaxValue && data[1] == 254U && data[2] == 65U)
 			{
 				@default = Encoding.Unicode;
 			}
