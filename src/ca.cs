@@ -96,13 +96,10 @@ namespace RennoRex
 						// Each pixel is two bytes after the header: the low 6 bits of the first
 						// byte are the high part and the second byte the low part, giving 0..16383
 						// before scaling. Example: bytes 0x41, 0x02 give (1 << 8) + 2 = 258.
-						ParamManager.ADdata[i, j] = (float)((Convert.ToInt32((this.data_receive[nStartBytes + (i * ParamManager.m_nImageWidth << 1) + (j << 1)] & 63) << 8) + (int)this.data_receive[nStartBytes + (i * ParamManager.m_nImageWidth << 1) + (j << 1) + 1]) * Aquirefun.m_fXYinzi);
-						float[,] adata = ParamManager.ADdata;
-						int num = i;
-						int num2 = j;
+						ParamManager.ADdata[i, j] = (((this.data_receive[nStartBytes + (i * ParamManager.m_nImageWidth << 1) + (j << 1)] & 63) << 8) + this.data_receive[nStartBytes + (i * ParamManager.m_nImageWidth << 1) + (j << 1) + 1]) * Aquirefun.m_fXYinzi;
 						// Every stored sample is offset by -3.3; FindGaussData adds 3.3 back
 						// before fitting, so the two constants must change together.
-						adata[num, num2] -= 3.3f;
+						ParamManager.ADdata[i, j] -= 3.3f;
 					});
 				});
 				// Each column is split into bands at the midpoints between neighbouring centre
@@ -115,23 +112,23 @@ namespace RennoRex
 						int num4 = 0;
 						if (ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint.Count == 1)
 						{
-							ParamManager.SweepWaveArray[j, i] = (double)this.FindColMax(ParamManager.ADdata, i, 0, ParamManager.m_nImageHeight, ref num4);
+							ParamManager.SweepWaveArray[j, i] = this.FindColMax(ParamManager.ADdata, i, 0, ParamManager.m_nImageHeight, ref num4);
 						}
 						else if (j == 0)
 						{
 							// The first band runs from row 0 to the midpoint with the next centre.
 							// Example: centres 100 and 200 give rows 0..149.
-							ParamManager.SweepWaveArray[j, i] = (double)this.FindColMax(ParamManager.ADdata, i, 0, (int)((ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j] + ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j + 1]) / 2f), ref num4);
+							ParamManager.SweepWaveArray[j, i] = this.FindColMax(ParamManager.ADdata, i, 0, (int)((ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j] + ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j + 1]) / 2f), ref num4);
 						}
 						else if (j < ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint.Count - 1)
 						{
-							ParamManager.SweepWaveArray[j, i] = (double)this.FindColMax(ParamManager.ADdata, i, (int)((ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j - 1] + ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j]) / 2f), (int)((ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j] + ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j + 1]) / 2f), ref num4);
+							ParamManager.SweepWaveArray[j, i] = this.FindColMax(ParamManager.ADdata, i, (int)((ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j - 1] + ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j]) / 2f), (int)((ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j] + ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j + 1]) / 2f), ref num4);
 						}
 						else
 						{
 							// The last band runs from the midpoint with the previous centre to the
 							// bottom of the image.
-							ParamManager.SweepWaveArray[j, i] = (double)this.FindColMax(ParamManager.ADdata, i, (int)((ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j - 1] + ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j]) / 2f), ParamManager.m_nImageHeight, ref num4);
+							ParamManager.SweepWaveArray[j, i] = this.FindColMax(ParamManager.ADdata, i, (int)((ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j - 1] + ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j]) / 2f), ParamManager.m_nImageHeight, ref num4);
 						}
 						ParamManager.SweepWaveMaxPos[j, i] = num4;
 					}
@@ -153,7 +150,7 @@ namespace RennoRex
 						Dictionary<int, float> dictionary = new Dictionary<int, float>();
 						for (int i = 0; i < ParamManager.m_nImageWidth; i++)
 						{
-							if (ParamManager.SweepWaveArray[0, i] > (double)num)
+							if (ParamManager.SweepWaveArray[0, i] > num)
 							{
 								dictionary.Add(i, (float)ParamManager.SweepWaveArray[0, i]);
 							}
@@ -210,7 +207,7 @@ namespace RennoRex
 						{
 							for (int k = 0; k < ParamManager.m_nImageWidth; k++)
 							{
-								if (ParamManager.SweepWaveArray[j, k] > (double)num)
+								if (ParamManager.SweepWaveArray[j, k] > num)
 								{
 									list2[j].Add(k, (float)ParamManager.SweepWaveArray[j, k]);
 								}
@@ -393,11 +390,8 @@ namespace RennoRex
 				{
 					Parallel.For(0, ParamManager.m_nImageWidth, delegate (int j)
 					{
-						ParamManager.ADdata[i, j] = (float)((Convert.ToInt32((this.data_receive[nStartBytes + (i * ParamManager.m_nImageWidth << 1) + (j << 1)] & 63) << 8) + (int)this.data_receive[nStartBytes + (i * ParamManager.m_nImageWidth << 1) + (j << 1) + 1]) * Aquirefun.m_fXYinzi);
-						float[,] adata = ParamManager.ADdata;
-						int num = i;
-						int num2 = j;
-						adata[num, num2] -= 3.3f;
+						ParamManager.ADdata[i, j] = (((this.data_receive[nStartBytes + (i * ParamManager.m_nImageWidth << 1) + (j << 1)] & 63) << 8) + this.data_receive[nStartBytes + (i * ParamManager.m_nImageWidth << 1) + (j << 1) + 1]) * Aquirefun.m_fXYinzi;
+						ParamManager.ADdata[i, j] -= 3.3f;
 					});
 				});
 				Parallel.For(0, ParamManager.m_nPeakCount[ParamManager.m_nCurChNum], delegate (int i)
@@ -417,10 +411,10 @@ namespace RennoRex
 						// shifted back, so the squares and fourth powers in the normal equations
 						// stay small. Example: 1550.2 becomes 50.2, and a fitted 50.4 returns
 						// 1550.4.
-						array[k] = (double)(ParamManager.SpectrumX[num] - (float)threshold);
-						array2[k] = (double)ParamManager.m_nCalGaussDataY[k, i];
+						array[k] = ParamManager.SpectrumX[num] - threshold;
+						array2[k] = ParamManager.m_nCalGaussDataY[k, i];
 					}
-					ParamManager.Wavelengths[i] = this.GaussFit_lsm(array, array2, ParamManager.m_nGaussCount) + (double)threshold;
+					ParamManager.Wavelengths[i] = this.GaussFit_lsm(array, array2, ParamManager.m_nGaussCount) + threshold;
 				});
 				if (ParamManager.m_GetWaveLengthInfo != null)
 				{
@@ -483,11 +477,8 @@ namespace RennoRex
 						{
 							Parallel.For(0, ParamManager.m_nImageWidth, delegate (int j)
 							{
-								ParamManager.ADdata[i, j] = (float)((Convert.ToInt32((this.data_receive[nStartBytes + (i * ParamManager.m_nImageWidth << 1) + (j << 1)] & 63) << 8) + (int)this.data_receive[nStartBytes + (i * ParamManager.m_nImageWidth << 1) + (j << 1) + 1]) * Aquirefun.m_fXYinzi);
-								float[,] adata = ParamManager.ADdata;
-								int num = i;
-								int num2 = j;
-								adata[num, num2] -= 3.3f;
+								ParamManager.ADdata[i, j] = (((this.data_receive[nStartBytes + (i * ParamManager.m_nImageWidth << 1) + (j << 1)] & 63) << 8) + this.data_receive[nStartBytes + (i * ParamManager.m_nImageWidth << 1) + (j << 1) + 1]) * Aquirefun.m_fXYinzi;
+								ParamManager.ADdata[i, j] -= 3.3f;
 							});
 						});
 						// All peak columns are extracted before any fitting begins, because
@@ -505,10 +496,10 @@ namespace RennoRex
 							for (int k = 0; k < ParamManager.m_nGaussCount; k++)
 							{
 								int num = (int)ParamManager.m_nCalGaussDataX[k, j];
-								array[k] = (double)(ParamManager.SpectrumX[num] - (float)threshold);
-								array2[k] = (double)ParamManager.m_nCalGaussDataY[k, j];
+								array[k] = ParamManager.SpectrumX[num] - threshold;
+								array2[k] = ParamManager.m_nCalGaussDataY[k, j];
 							}
-							ParamManager.Wavelengths[j] = this.GaussFit_lsm(array, array2, ParamManager.m_nGaussCount) + (double)threshold;
+							ParamManager.Wavelengths[j] = this.GaussFit_lsm(array, array2, ParamManager.m_nGaussCount) + threshold;
 						});
 						if (ParamManager.m_GetWaveLengthInfo != null)
 						{
@@ -534,15 +525,15 @@ namespace RennoRex
 			byte[] data = binaryReader.ReadBytes(num);
 			// UTF-8 is chosen when the whole content decodes as UTF-8 or starts with the UTF-8
 			// byte order mark. Otherwise the result falls back to the system default encoding.
-			if (ca.IsUTF8Bytes(data) || (data.Length >= 3 && data[0] == 239U && data[1] == 187U && data[2] == 191U))
+			if (ca.IsUTF8Bytes(data) || (data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF))
 			{
 				@default = Encoding.UTF8;
 			}
-			else if (data.Length >= 3 && data[0] == 254U && data[1] == 255U && data[2] == 0U)
+			else if (data.Length >= 3 && data[0] == 0xFE && data[1] == 0xFF && data[2] == 0x00)
 			{
 				@default = Encoding.BigEndianUnicode;
 			}
-			else if (data.Length >= 3 && data[0] == byte.MaxValue && data[1] == 254U && data[2] == 65U)
+			else if (data.Length >= 3 && data[0] == 0xFF && data[1] == 0xFE && data[2] == 0x41)
 			{
 				@default = Encoding.Unicode;
 			}
@@ -606,7 +597,7 @@ namespace RennoRex
 				// Log of zero or a negative sample yields -infinity or NaN, which spreads through
 				// the solve; the window values therefore need to stay above zero after the 3.3
 				// offset is restored.
-				array4[i] = Math.Log(dataY[i], 2.718281828459045);
+				array4[i] = Math.Log(dataY[i], Math.E);
 				array5[i] = dataX[i] * array4[i];
 				array6[i] = array[i] * array4[i];
 			}
@@ -634,7 +625,7 @@ namespace RennoRex
 				{
 					num2,
 					num,
-					(double)len
+					len
 				}
 			});
 			DenseVector denseVector = new DenseVector(new double[]
@@ -646,7 +637,7 @@ namespace RennoRex
 			double[] array7 = denseMatrix.LU().Solve(denseVector).ToArray();
 			// The fit models ln(y) = a*x^2 + b*x + c, so the peak centre is the vertex -b / (2a).
 			// Example: a = -0.5, b = 3 gives x = 3.
-			return Convert.ToDouble(-array7[1] / (2.0 * array7[0]));
+			return -array7[1] / (2.0 * array7[0]);
 		}
 
 		/// <summary>
@@ -672,7 +663,7 @@ namespace RennoRex
 				for (int i = 0; i < ParamManager.m_nGaussCount; i++)
 				{
 					data_outY[i, ncol] = data_in[i, ncol] + 3.3f;
-					data_outX[i, ncol] = (float)i;
+					data_outX[i, ncol] = i;
 				}
 				return;
 			}
@@ -683,14 +674,14 @@ namespace RennoRex
 				for (int i = 0; i < ParamManager.m_nGaussCount; i++)
 				{
 					data_outY[i, ncol] = data_in[i + ParamManager.m_nImageHeight - ParamManager.m_nGaussCount, ncol] + 3.3f;
-					data_outX[i, ncol] = (float)(i + ParamManager.m_nImageHeight - ParamManager.m_nGaussCount);
+					data_outX[i, ncol] = i + ParamManager.m_nImageHeight - ParamManager.m_nGaussCount;
 				}
 				return;
 			}
 			for (int i = 0; i < ParamManager.m_nGaussCount; i++)
 			{
 				data_outY[i, ncol] = data_in[i + num - ParamManager.m_nGaussCount / 2, ncol] + 3.3f;
-				data_outX[i, ncol] = (float)(i + num - ParamManager.m_nGaussCount / 2);
+				data_outX[i, ncol] = i + num - ParamManager.m_nGaussCount / 2;
 			}
 		}
 
@@ -703,8 +694,7 @@ namespace RennoRex
 			{
 				for (int i = 0; i < ParamManager.m_nImageHeight; i++)
 				{
-					float num2 = data_in[i, num];
-					data_out[i, ncol] = num2;
+					data_out[i, ncol] = data_in[i, num];
 				}
 			}
 		}
@@ -716,8 +706,7 @@ namespace RennoRex
 			{
 				for (int i = nstart; i < nend; i++)
 				{
-					float num2 = data_in[i, num];
-					data_out[i, ncol] = num2;
+					data_out[i, ncol] = data_in[i, num];
 				}
 			}
 		}
