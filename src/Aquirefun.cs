@@ -77,7 +77,6 @@ namespace RennoRex
                     }
                     lock (ParamManager.Lock1)
                     {
-                        ParamManager.m_strHardVersionVersion = "";
                         ParamManager.m_strHardVersionVersion = String.Join<char>("", sz2);
                     }
                 }

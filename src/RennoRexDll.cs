@@ -151,7 +151,7 @@ namespace RennoRex
             {
                 // Row i is the wavelength for dblmax minus 2i, so the axis runs from the start
                 // wavelength upward.
-                ParamManager.SpectrumX[i] = ParamManager.m_fLightSpeed / ((int)(dblmax - 2 * (double)i));
+                ParamManager.SpectrumX[i] = ParamManager.m_fLightSpeed / ((int)(dblmax - 2 * i));
             }
             //初始化一些数据
             ParamManager.ADdata = new float[ParamManager.m_nImageHeight, ParamManager.m_nImageWidth];
@@ -235,7 +235,7 @@ namespace RennoRex
             {
                 return;
             }
-            ParamManager.m_nEDFACurrent = nEDFACurrent; ;
+            ParamManager.m_nEDFACurrent = nEDFACurrent;
         }
 
         /// <summary>

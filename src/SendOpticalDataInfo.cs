@@ -87,7 +87,7 @@ namespace RennoRex
             // Sent as four hex digits, so the difference must stay in 0..0xFFFF.
             int pos = 196251 - Convert.ToInt32(dblStartPos);
             string str1 = "0193";
-            string str3 = ChechsumString(str1 + pos.ToString("X4")); ;
+            string str3 = ChechsumString(str1 + pos.ToString("X4"));
             byte[] StartATTVal1 = new byte[str3.Length / 2];
 
             for (int j = 0; j < str3.Length / 2; j++)
@@ -149,10 +149,9 @@ namespace RennoRex
 
         static void SetOpticalSwitch()
         {
-            string str1 = "";
             // Height is padded to four digits; a height above 9999 widens the string and shifts
             // every later byte.
-            str1 = string.Format("H{0:0000}E", ParamManager.m_nImageHeight);
+            string str1 = string.Format("H{0:0000}E", ParamManager.m_nImageHeight);
             str1 += "Q";
 
             string str2 = "G";
@@ -180,8 +179,7 @@ namespace RennoRex
        /// </summary>
        static void sendOpticalSw(string str)
         {
-            byte[] tmpStr = new byte[] { };
-            tmpStr = string2byte(str);
+            byte[] tmpStr = string2byte(str);
             for (int j = 0; j < tmpStr.Length; j++)
             {
                 m_byteArray[32 + j] = tmpStr[j];

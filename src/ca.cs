@@ -433,7 +433,7 @@ namespace RennoRex
 				int nchnum = 0;
 				// Channels 0..7 are visited in turn and disabled ones are skipped. Each channel is
 				// set up again and re-armed before its frame is awaited.
-				while (nchnum < 8)
+				while (nchnum < ParamManager.m_nTotalChNum)
 				{
 					if (ParamManager.m_bChEnabled[nchnum])
 					{
