@@ -15,7 +15,7 @@ namespace RennoRex
         public static MyDel del = new MyDel(DataAquireFun);
         static IntPtr IDataAddress = IntPtr.Zero;
         public static float m_fXYinzi = 0.00040283203f;
-        public static ca Calibration = new ca();
+        public static Calibration Calibration = new Calibration();
         public static int m_nRecByte = 0;
 
         public static DateTime tStartDate = DateTime.Now;

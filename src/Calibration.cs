@@ -25,11 +25,11 @@ namespace RennoRex
 	/// Acquisition and processing loops that share state through ParamManager; each loop is meant
 	/// to run on its own thread until m_bStopTest is set.
 	/// </summary>
-	internal class ca
+	internal class Calibration
 	{
 		private byte[] data_receive;
 
-		public ca()
+		public Calibration()
 		{
 		}
 
@@ -525,7 +525,7 @@ namespace RennoRex
 			byte[] data = binaryReader.ReadBytes(num);
 			// UTF-8 is chosen when the whole content decodes as UTF-8 or starts with the UTF-8
 			// byte order mark. Otherwise the result falls back to the system default encoding.
-			if (ca.IsUTF8Bytes(data) || (data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF))
+			if (Calibration.IsUTF8Bytes(data) || (data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF))
 			{
 				@default = Encoding.UTF8;
 			}
