@@ -109,28 +109,28 @@ namespace RennoRex
 				{
 					for (int j = 0; j < ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint.Count; j++)
 					{
-						int num4 = 0;
+						int nMaxRow = 0;
 						if (ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint.Count == 1)
 						{
-							ParamManager.SweepWaveArray[j, i] = this.FindColMax(ParamManager.ADdata, i, 0, ParamManager.m_nImageHeight, ref num4);
+							ParamManager.SweepWaveArray[j, i] = this.FindColMax(ParamManager.ADdata, i, 0, ParamManager.m_nImageHeight, ref nMaxRow);
 						}
 						else if (j == 0)
 						{
 							// The first band runs from row 0 to the midpoint with the next centre.
 							// Example: centres 100 and 200 give rows 0..149.
-							ParamManager.SweepWaveArray[j, i] = this.FindColMax(ParamManager.ADdata, i, 0, (int)((ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j] + ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j + 1]) / 2f), ref num4);
+							ParamManager.SweepWaveArray[j, i] = this.FindColMax(ParamManager.ADdata, i, 0, (int)((ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j] + ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j + 1]) / 2f), ref nMaxRow);
 						}
 						else if (j < ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint.Count - 1)
 						{
-							ParamManager.SweepWaveArray[j, i] = this.FindColMax(ParamManager.ADdata, i, (int)((ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j - 1] + ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j]) / 2f), (int)((ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j] + ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j + 1]) / 2f), ref num4);
+							ParamManager.SweepWaveArray[j, i] = this.FindColMax(ParamManager.ADdata, i, (int)((ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j - 1] + ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j]) / 2f), (int)((ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j] + ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j + 1]) / 2f), ref nMaxRow);
 						}
 						else
 						{
 							// The last band runs from the midpoint with the previous centre to the
 							// bottom of the image.
-							ParamManager.SweepWaveArray[j, i] = this.FindColMax(ParamManager.ADdata, i, (int)((ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j - 1] + ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j]) / 2f), ParamManager.m_nImageHeight, ref num4);
+							ParamManager.SweepWaveArray[j, i] = this.FindColMax(ParamManager.ADdata, i, (int)((ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j - 1] + ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint[j]) / 2f), ParamManager.m_nImageHeight, ref nMaxRow);
 						}
-						ParamManager.SweepWaveMaxPos[j, i] = num4;
+						ParamManager.SweepWaveMaxPos[j, i] = nMaxRow;
 					}
 				});
 				if (ParamManager.m_GetCheckData != null)
@@ -143,161 +143,161 @@ namespace RennoRex
 				{
 					// Values at or below the threshold are raised to it, so flat noise cannot form
 					// a strict local maximum.
-					float num = ParamManager.m_fCheckYuZhi;
+					float fThreshold = ParamManager.m_fCheckYuZhi;
 					// With no centre points only band 0 of SweepWaveArray is searched for peaks.
 					if (ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint.Count == 0)
 					{
 						Dictionary<int, float> dictionary = new Dictionary<int, float>();
 						for (int i = 0; i < ParamManager.m_nImageWidth; i++)
 						{
-							if (ParamManager.SweepWaveArray[0, i] > num)
+							if (ParamManager.SweepWaveArray[0, i] > fThreshold)
 							{
 								dictionary.Add(i, (float)ParamManager.SweepWaveArray[0, i]);
 							}
 							else
 							{
-								dictionary.Add(i, num);
+								dictionary.Add(i, fThreshold);
 							}
 						}
-						int[] array = new int[dictionary.Count];
-						float[] array2 = new float[dictionary.Count];
-						int num2 = 0;
-						List<int> list = new List<int>();
+						int[] nCols = new int[dictionary.Count];
+						float[] fValues = new float[dictionary.Count];
+						int nIndex = 0;
+						List<int> lPeakCols = new List<int>();
 						foreach (KeyValuePair<int, float> keyValuePair in dictionary)
 						{
-							array[num2] = keyValuePair.Key;
-							array2[num2] = keyValuePair.Value;
-							num2++;
+							nCols[nIndex] = keyValuePair.Key;
+							fValues[nIndex] = keyValuePair.Value;
+							nIndex++;
 						}
-						num2 = 1;
+						nIndex = 1;
 						// A peak is a column strictly higher than both neighbours, so the first
 						// and last columns are never peaks and a two-column plateau yields none.
-						while (num2 < dictionary.Count - 1)
+						while (nIndex < dictionary.Count - 1)
 						{
-							if (array2[num2] > array2[num2 - 1] && array2[num2] > array2[num2 + 1])
+							if (fValues[nIndex] > fValues[nIndex - 1] && fValues[nIndex] > fValues[nIndex + 1])
 							{
-								list.Add(array[num2]);
+								lPeakCols.Add(nCols[nIndex]);
 							}
-							num2++;
+							nIndex++;
 						}
-						ParamManager.m_nPeakCount[nchnum] = list.Count;
-						int[] array3 = new int[ParamManager.m_nPeakCount[nchnum]];
+						ParamManager.m_nPeakCount[nchnum] = lPeakCols.Count;
+						int[] nPeakPos = new int[ParamManager.m_nPeakCount[nchnum]];
 						LoadDll.Adgraber_SetfbgNum(ParamManager.m_nPeakCount[nchnum]);
-						for (int num3 = 0; num3 < list.Count; num3++)
+						for (int nPeak = 0; nPeak < lPeakCols.Count; nPeak++)
 						{
-							ParamManager.m_nPeakPos[nchnum, num3] = list[num3];
-							array3[num3] = list[num3];
-							LoadDll.Adgraber_SetfbgAddre(ParamManager.m_nPeakPos[nchnum, num3], num3);
+							ParamManager.m_nPeakPos[nchnum, nPeak] = lPeakCols[nPeak];
+							nPeakPos[nPeak] = lPeakCols[nPeak];
+							LoadDll.Adgraber_SetfbgAddre(ParamManager.m_nPeakPos[nchnum, nPeak], nPeak);
 						}
 						ParamManager.m_bSaveCheckCSV = false;
 						if (ParamManager.m_GetFBCount != null)
 						{
-							ParamManager.m_GetFBCount(nchnum, ParamManager.m_nPeakCount[nchnum], array3);
+							ParamManager.m_GetFBCount(nchnum, ParamManager.m_nPeakCount[nchnum], nPeakPos);
 						}
 					}
 					else
 					{
-						List<Dictionary<int, float>> list2 = new List<Dictionary<int, float>>();
+						List<Dictionary<int, float>> lBands = new List<Dictionary<int, float>>();
 						for (int i = 0; i < ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint.Count; i++)
 						{
-							Dictionary<int, float> item = new Dictionary<int, float>();
-							list2.Add(item);
+							Dictionary<int, float> dicBand = new Dictionary<int, float>();
+							lBands.Add(dicBand);
 						}
 						for (int j = 0; j < ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint.Count; j++)
 						{
 							for (int k = 0; k < ParamManager.m_nImageWidth; k++)
 							{
-								if (ParamManager.SweepWaveArray[j, k] > num)
+								if (ParamManager.SweepWaveArray[j, k] > fThreshold)
 								{
-									list2[j].Add(k, (float)ParamManager.SweepWaveArray[j, k]);
+									lBands[j].Add(k, (float)ParamManager.SweepWaveArray[j, k]);
 								}
 								else
 								{
-									list2[j].Add(k, num);
+									lBands[j].Add(k, fThreshold);
 								}
 							}
 						}
-						List<int> list3 = new List<int>();
-						List<int> list4 = new List<int>();
+						List<int> lPeakCols = new List<int>();
+						List<int> lPeakBands = new List<int>();
 						for (int j = 0; j < ParamManager.m_MutilChParam[nchnum].m_lfChCenterPoint.Count; j++)
 						{
-							int[] array = new int[list2[j].Count];
-							float[] array2 = new float[list2[j].Count];
-							int num2 = 0;
-							foreach (KeyValuePair<int, float> keyValuePair2 in list2[j])
+							int[] nCols = new int[lBands[j].Count];
+							float[] fValues = new float[lBands[j].Count];
+							int nIndex = 0;
+							foreach (KeyValuePair<int, float> keyValuePair in lBands[j])
 							{
-								array[num2] = keyValuePair2.Key;
-								array2[num2] = keyValuePair2.Value;
-								num2++;
+								nCols[nIndex] = keyValuePair.Key;
+								fValues[nIndex] = keyValuePair.Value;
+								nIndex++;
 							}
-							num2 = 1;
-							while (num2 < list2[j].Count - 1)
+							nIndex = 1;
+							while (nIndex < lBands[j].Count - 1)
 							{
-								if (array2[num2] > array2[num2 - 1] && array2[num2] > array2[num2 + 1])
+								if (fValues[nIndex] > fValues[nIndex - 1] && fValues[nIndex] > fValues[nIndex + 1])
 								{
 									// Across bands, a column already found in another band is kept
 									// only once.
-									bool flag = false;
-									for (int i = 0; i < list3.Count; i++)
+									bool bFound = false;
+									for (int i = 0; i < lPeakCols.Count; i++)
 									{
-										if (list3[i] == array[num2])
+										if (lPeakCols[i] == nCols[nIndex])
 										{
-											flag = true;
+											bFound = true;
 											break;
 										}
 									}
-									if (!flag)
+									if (!bFound)
 									{
-										// Insertion keeps list3 sorted by column, and list4
+										// Insertion keeps lPeakCols sorted by column, and lPeakBands
 										// records the band of each entry at the same index.
-										int num5 = 0;
-										if (list3.Count == 0)
+										int nInsertAt = 0;
+										if (lPeakCols.Count == 0)
 										{
-											list3.Insert(num5, array[num2]);
-											list4.Insert(num5, j);
+											lPeakCols.Insert(nInsertAt, nCols[nIndex]);
+											lPeakBands.Insert(nInsertAt, j);
 										}
 										else
 										{
-											bool flag2 = false;
-											for (int i = 0; i < list3.Count; i++)
+											bool bGreater = false;
+											for (int i = 0; i < lPeakCols.Count; i++)
 											{
-												if (list3[i] > array[num2])
+												if (lPeakCols[i] > nCols[nIndex])
 												{
-													flag2 = true;
-													num5 = i;
+													bGreater = true;
+													nInsertAt = i;
 													break;
 												}
 											}
-											if (flag2)
+											if (bGreater)
 											{
-												list3.Insert(num5, array[num2]);
-												list4.Insert(num5, j);
+												lPeakCols.Insert(nInsertAt, nCols[nIndex]);
+												lPeakBands.Insert(nInsertAt, j);
 											}
 											else
 											{
-												list3.Add(array[num2]);
-												list4.Add(j);
+												lPeakCols.Add(nCols[nIndex]);
+												lPeakBands.Add(j);
 											}
 										}
 									}
 								}
-								num2++;
+								nIndex++;
 							}
 						}
-						ParamManager.m_nPeakCount[nchnum] = list3.Count;
+						ParamManager.m_nPeakCount[nchnum] = lPeakCols.Count;
 						{
-							int[] array3 = new int[list3.Count];
-							LoadDll.Adgraber_SetfbgNum(list3.Count);
-							for (int j = 0; j < list3.Count; j++)
+							int[] nPeakPos = new int[lPeakCols.Count];
+							LoadDll.Adgraber_SetfbgNum(lPeakCols.Count);
+							for (int j = 0; j < lPeakCols.Count; j++)
 							{
-								ParamManager.m_nPeakPos[nchnum, j] = list3[j];
-								array3[j] = list3[j];
+								ParamManager.m_nPeakPos[nchnum, j] = lPeakCols[j];
+								nPeakPos[j] = lPeakCols[j];
 								LoadDll.Adgraber_SetfbgAddre(ParamManager.m_nPeakPos[nchnum, j], j);
 							}
 							ParamManager.m_bSaveCheckCSV = false;
 							if (ParamManager.m_GetFBCount != null)
 							{
-								ParamManager.m_GetFBCount(nchnum, ParamManager.m_nPeakCount[nchnum], array3);
+								ParamManager.m_GetFBCount(nchnum, ParamManager.m_nPeakCount[nchnum], nPeakPos);
 							}
 						}
 					}
@@ -400,21 +400,21 @@ namespace RennoRex
 				});
 				Parallel.For(0, ParamManager.m_nPeakCount[ParamManager.m_nCurChNum], delegate (int i)
 				{
-					int threshold = 1500;
+					int nOffset = 1500;
 					this.FindGaussData(ref ParamManager.m_nCalGaussDataX, ref ParamManager.m_nCalGaussDataY, ParamManager.m_nCalSpecData, i);
-					double[] array = new double[ParamManager.m_nGaussCount];
-					double[] array2 = new double[ParamManager.m_nGaussCount];
+					double[] dblX = new double[ParamManager.m_nGaussCount];
+					double[] dblY = new double[ParamManager.m_nGaussCount];
 					for (int k = 0; k < ParamManager.m_nGaussCount; k++)
 					{
-						int num = (int)ParamManager.m_nCalGaussDataX[k, i];
+						int nRow = (int)ParamManager.m_nCalGaussDataX[k, i];
 						// X values are shifted down by 1500 before fitting and the result is
 						// shifted back, so the squares and fourth powers in the normal equations
 						// stay small. Example: 1550.2 becomes 50.2, and a fitted 50.4 returns
 						// 1550.4.
-						array[k] = ParamManager.SpectrumX[num] - threshold;
-						array2[k] = ParamManager.m_nCalGaussDataY[k, i];
+						dblX[k] = ParamManager.SpectrumX[nRow] - nOffset;
+						dblY[k] = ParamManager.m_nCalGaussDataY[k, i];
 					}
-					ParamManager.Wavelengths[i] = this.GaussFit_lsm(array, array2, ParamManager.m_nGaussCount) + threshold;
+					ParamManager.Wavelengths[i] = this.GaussFit_lsm(dblX, dblY, ParamManager.m_nGaussCount) + nOffset;
 				});
 				if (ParamManager.m_GetWaveLengthInfo != null)
 				{
@@ -489,17 +489,17 @@ namespace RennoRex
 						});
 						Parallel.For(0, ParamManager.m_nPeakCount[nchnum], delegate (int j)
 						{
-							int threshold = 1500;
+							int nOffset = 1500;
 							this.FindGaussData(ref ParamManager.m_nCalGaussDataX, ref ParamManager.m_nCalGaussDataY, ParamManager.m_nCalSpecData, j);
-							double[] array = new double[ParamManager.m_nGaussCount];
-							double[] array2 = new double[ParamManager.m_nGaussCount];
+							double[] dblX = new double[ParamManager.m_nGaussCount];
+							double[] dblY = new double[ParamManager.m_nGaussCount];
 							for (int k = 0; k < ParamManager.m_nGaussCount; k++)
 							{
-								int num = (int)ParamManager.m_nCalGaussDataX[k, j];
-								array[k] = ParamManager.SpectrumX[num] - threshold;
-								array2[k] = ParamManager.m_nCalGaussDataY[k, j];
+								int nRow = (int)ParamManager.m_nCalGaussDataX[k, j];
+								dblX[k] = ParamManager.SpectrumX[nRow] - nOffset;
+								dblY[k] = ParamManager.m_nCalGaussDataY[k, j];
 							}
-							ParamManager.Wavelengths[j] = this.GaussFit_lsm(array, array2, ParamManager.m_nGaussCount) + threshold;
+							ParamManager.Wavelengths[j] = this.GaussFit_lsm(dblX, dblY, ParamManager.m_nGaussCount) + nOffset;
 						});
 						if (ParamManager.m_GetWaveLengthInfo != null)
 						{
@@ -516,48 +516,48 @@ namespace RennoRex
 
 		public static Encoding GetType(FileStream fs)
 		{
-			Encoding @default = Encoding.Default;
+			Encoding oEncoding = Encoding.Default;
 			BinaryReader binaryReader = new BinaryReader(fs, Encoding.Default);
-			int num;
+			int nLength;
 			// The file length is turned into an int; if it does not fit, TryParse leaves 0 and no
 			// bytes are read.
-			int.TryParse(fs.Length.ToString(), out num);
-			byte[] data = binaryReader.ReadBytes(num);
+			int.TryParse(fs.Length.ToString(), out nLength);
+			byte[] data = binaryReader.ReadBytes(nLength);
 			// UTF-8 is chosen when the whole content decodes as UTF-8 or starts with the UTF-8
 			// byte order mark. Otherwise the result falls back to the system default encoding.
 			if (Calibration.IsUTF8Bytes(data) || (data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF))
 			{
-				@default = Encoding.UTF8;
+				oEncoding = Encoding.UTF8;
 			}
 			else if (data.Length >= 3 && data[0] == 0xFE && data[1] == 0xFF && data[2] == 0x00)
 			{
-				@default = Encoding.BigEndianUnicode;
+				oEncoding = Encoding.BigEndianUnicode;
 			}
 			else if (data.Length >= 3 && data[0] == 0xFF && data[1] == 0xFE && data[2] == 0x41)
 			{
-				@default = Encoding.Unicode;
+				oEncoding = Encoding.Unicode;
 			}
 			binaryReader.Close();
-			return @default;
+			return oEncoding;
 		}
 
 		private static bool IsUTF8Bytes(byte[] data)
 		{
-			// num counts the continuation bytes still expected, plus one. A lead byte's count of
+			// nBytes counts the continuation bytes still expected, plus one. A lead byte's count of
 			// leading 1 bits sets how many follow, and more than six is rejected.
-			int num = 1;
+			int nBytes = 1;
 			for (int i = 0; i < data.Length; i++)
 			{
 				byte b = data[i];
-				if (num == 1)
+				if (nBytes == 1)
 				{
 					if (b >= 128)
 					{
 						while ((((b = (byte)(b << 1)) & 128) != 0))
 						{
-							num++;
+							nBytes++;
 						}
-						if (num == 1 || num > 6)
+						if (nBytes == 1 || nBytes > 6)
 						{
 							return false;
 						}
@@ -569,12 +569,12 @@ namespace RennoRex
 					{
 						return false;
 					}
-					num--;
+					nBytes--;
 				}
 			}
 			// Input that ends partway through a multi-byte sequence throws instead of returning
 			// false.
-			if (num > 1)
+			if (nBytes > 1)
 			{
 				throw new Exception("非预期的byte格式");
 			}
@@ -583,61 +583,61 @@ namespace RennoRex
 
 		private double GaussFit_lsm(double[] dataX, double[] dataY, int len)
 		{
-			double[] array = new double[len];
-			double[] array2 = new double[len];
-			double[] array3 = new double[len];
-			double[] array4 = new double[len];
-			double[] array5 = new double[len];
-			double[] array6 = new double[len];
+			double[] dblX2 = new double[len];
+			double[] dblX3 = new double[len];
+			double[] dblX4 = new double[len];
+			double[] dblLnY = new double[len];
+			double[] dblXLnY = new double[len];
+			double[] dblX2LnY = new double[len];
 			for (int i = 0; i < len; i++)
 			{
-				array[i] = dataX[i] * dataX[i];
-				array2[i] = array[i] * dataX[i];
-				array3[i] = array2[i] * dataX[i];
+				dblX2[i] = dataX[i] * dataX[i];
+				dblX3[i] = dblX2[i] * dataX[i];
+				dblX4[i] = dblX3[i] * dataX[i];
 				// Log of zero or a negative sample yields -infinity or NaN, which spreads through
 				// the solve; the window values therefore need to stay above zero after the 3.3
 				// offset is restored.
-				array4[i] = Math.Log(dataY[i], Math.E);
-				array5[i] = dataX[i] * array4[i];
-				array6[i] = array[i] * array4[i];
+				dblLnY[i] = Math.Log(dataY[i], Math.E);
+				dblXLnY[i] = dataX[i] * dblLnY[i];
+				dblX2LnY[i] = dblX2[i] * dblLnY[i];
 			}
-			double num = dataX.Sum();
-			double num2 = array.Sum();
-			double num3 = array2.Sum();
-			double num4 = array3.Sum();
-			double num5 = array4.Sum();
-			double num6 = array5.Sum();
-			double num7 = array6.Sum();
+			double dblSumX = dataX.Sum();
+			double dblSumX2 = dblX2.Sum();
+			double dblSumX3 = dblX3.Sum();
+			double dblSumX4 = dblX4.Sum();
+			double dblSumLnY = dblLnY.Sum();
+			double dblSumXLnY = dblXLnY.Sum();
+			double dblSumX2LnY = dblX2LnY.Sum();
 			// These are the normal equations for a least-squares quadratic in x, using the sums of
 			// x^0..x^4 and of ln(y) times x^0..x^2.
 			DenseMatrix denseMatrix = DenseMatrix.OfArray(new double[,]
 			{
 				{
-					num4,
-					num3,
-					num2
+					dblSumX4,
+					dblSumX3,
+					dblSumX2
 				},
 				{
-					num3,
-					num2,
-					num
+					dblSumX3,
+					dblSumX2,
+					dblSumX
 				},
 				{
-					num2,
-					num,
+					dblSumX2,
+					dblSumX,
 					len
 				}
 			});
 			DenseVector denseVector = new DenseVector(new double[]
 			{
-				num7,
-				num6,
-				num5
+				dblSumX2LnY,
+				dblSumXLnY,
+				dblSumLnY
 			});
-			double[] array7 = denseMatrix.LU().Solve(denseVector).ToArray();
+			double[] dblCoef = denseMatrix.LU().Solve(denseVector).ToArray();
 			// The fit models ln(y) = a*x^2 + b*x + c, so the peak centre is the vertex -b / (2a).
 			// Example: a = -0.5, b = 3 gives x = 3.
-			return -array7[1] / (2.0 * array7[0]);
+			return -dblCoef[1] / (2.0 * dblCoef[0]);
 		}
 
 		/// <summary>
@@ -646,19 +646,19 @@ namespace RennoRex
 		/// </summary>
 		public void FindGaussData(ref float[,] data_outX, ref float[,] data_outY, float[,] data_in, int ncol)
 		{
-			int num = 0;
-			float num2 = data_in[0, ncol];
+			int nMaxRow = 0;
+			float fMax = data_in[0, ncol];
 			for (int i = 1; i < ParamManager.m_nImageHeight; i++)
 			{
-				if (data_in[i, ncol] > num2)
+				if (data_in[i, ncol] > fMax)
 				{
-					num2 = data_in[i, ncol];
-					num = i;
+					fMax = data_in[i, ncol];
+					nMaxRow = i;
 				}
 			}
 			// When the maximum lies within half a window of either edge, the window is clamped to
 			// the first or last m_nGaussCount rows rather than centred, so its length stays fixed.
-			if (num < ParamManager.m_nGaussCount / 2)
+			if (nMaxRow < ParamManager.m_nGaussCount / 2)
 			{
 				for (int i = 0; i < ParamManager.m_nGaussCount; i++)
 				{
@@ -669,7 +669,7 @@ namespace RennoRex
 			}
 			// Example: with height 512 and m_nGaussCount 9, a maximum at row 510 takes rows
 			// 503..511.
-			if (num >= ParamManager.m_nImageHeight - ParamManager.m_nGaussCount / 2)
+			if (nMaxRow >= ParamManager.m_nImageHeight - ParamManager.m_nGaussCount / 2)
 			{
 				for (int i = 0; i < ParamManager.m_nGaussCount; i++)
 				{
@@ -680,33 +680,33 @@ namespace RennoRex
 			}
 			for (int i = 0; i < ParamManager.m_nGaussCount; i++)
 			{
-				data_outY[i, ncol] = data_in[i + num - ParamManager.m_nGaussCount / 2, ncol] + 3.3f;
-				data_outX[i, ncol] = i + num - ParamManager.m_nGaussCount / 2;
+				data_outY[i, ncol] = data_in[i + nMaxRow - ParamManager.m_nGaussCount / 2, ncol] + 3.3f;
+				data_outX[i, ncol] = i + nMaxRow - ParamManager.m_nGaussCount / 2;
 			}
 		}
 
 		public void FindCalData(ref float[,] data_out, float[,] data_in, int ncol, int nchnum)
 		{
-			int num = ParamManager.m_nPeakPos[nchnum, ncol];
+			int nCol = ParamManager.m_nPeakPos[nchnum, ncol];
 			// Positions at or beyond the image width are ignored, which leaves that output column
 			// unchanged.
-			if (num < ParamManager.m_nImageWidth)
+			if (nCol < ParamManager.m_nImageWidth)
 			{
 				for (int i = 0; i < ParamManager.m_nImageHeight; i++)
 				{
-					data_out[i, ncol] = data_in[i, num];
+					data_out[i, ncol] = data_in[i, nCol];
 				}
 			}
 		}
 
 		public void FindCalData(ref float[,] data_out, float[,] data_in, int ncol, int nstart, int nend, int nchnum)
 		{
-			int num = ParamManager.m_nPeakPos[nchnum, ncol];
-			if (num < ParamManager.m_nImageWidth)
+			int nCol = ParamManager.m_nPeakPos[nchnum, ncol];
+			if (nCol < ParamManager.m_nImageWidth)
 			{
 				for (int i = nstart; i < nend; i++)
 				{
-					data_out[i, ncol] = data_in[i, num];
+					data_out[i, ncol] = data_in[i, nCol];
 				}
 			}
 		}
@@ -715,44 +715,44 @@ namespace RennoRex
 		{
 			// -10 is the starting value, so a range with no rows returns -10 and leaves npos
 			// untouched.
-			float num = -10f;
+			float fMax = -10f;
 			for (int i = 0; i < nrownum; i++)
 			{
-				if (num < data_in[i, ncol])
+				if (fMax < data_in[i, ncol])
 				{
-					num = data_in[i, ncol];
+					fMax = data_in[i, ncol];
 				}
 			}
-			return num;
+			return fMax;
 		}
 
 		public float FindColMax(float[,] data_in, int ncol, int nrownum1, int nrownum2)
 		{
-			float num = -10f;
+			float fMax = -10f;
 			for (int i = nrownum1; i < nrownum2; i++)
 			{
 				// Rows past the image height are skipped, so an end bound beyond the image is
 				// tolerated.
-				if (i < ParamManager.m_nImageHeight && num < data_in[i, ncol])
+				if (i < ParamManager.m_nImageHeight && fMax < data_in[i, ncol])
 				{
-					num = data_in[i, ncol];
+					fMax = data_in[i, ncol];
 				}
 			}
-			return num;
+			return fMax;
 		}
 
 		public float FindColMax(float[,] data_in, int ncol, int nrownum1, int nrownum2, ref int npos)
 		{
-			float num = -10f;
+			float fMax = -10f;
 			for (int i = nrownum1; i < nrownum2; i++)
 			{
-				if (i < ParamManager.m_nImageHeight && num < data_in[i, ncol])
+				if (i < ParamManager.m_nImageHeight && fMax < data_in[i, ncol])
 				{
-					num = data_in[i, ncol];
+					fMax = data_in[i, ncol];
 					npos = i;
 				}
 			}
-			return num;
+			return fMax;
 		}
 	}
 }
