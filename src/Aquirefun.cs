@@ -68,16 +68,16 @@ namespace RennoRex
                 {
                     ParamManager.m_bReceiveOK = true;
                     ParamManager.m_ntotal = 0;
-                    Char[] sz2 = new Char[15];
+                    Char[] szVersion = new Char[15];
                     for (int i = 0; i < 15; i++)
                     {
                         // Version text sits at bytes 30 to 44 of the reply, one byte per
                         // character.
-                        sz2[i] = (Char)ParamManager.dataRecv[i + 30];
+                        szVersion[i] = (Char)ParamManager.dataRecv[i + 30];
                     }
-                    lock (ParamManager.Lock1)
+                    lock (ParamManager.VersionLock)
                     {
-                        ParamManager.m_strHardVersionVersion = String.Join<char>("", sz2);
+                        ParamManager.m_strHardVersion = String.Join<char>("", szVersion);
                     }
                 }
             }
@@ -122,7 +122,7 @@ namespace RennoRex
         public static extern void Adgraber_Stop();
 
         [System.Runtime.InteropServices.DllImport(_dllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl, CharSet = System.Runtime.InteropServices.CharSet.Ansi, SetLastError = true)]
-        public static extern void Adgraber_SetfbgAddre(int pp, int pos);
+        public static extern void Adgraber_SetfbgAddre(int nPeakPos, int nIndex);
 
         [System.Runtime.InteropServices.DllImport(_dllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl, CharSet = System.Runtime.InteropServices.CharSet.Ansi, SetLastError = true)]
         public static extern void Adgraber_SendFbgAdd();
@@ -146,7 +146,7 @@ namespace RennoRex
         public static extern void Adgraber_SetCHNum(int nChnum);
 
         [System.Runtime.InteropServices.DllImport(_dllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        public static extern void Adgraber_Setplusewidth(int nChnum);
+        public static extern void Adgraber_Setplusewidth(int nplusewidth);
 
         [System.Runtime.InteropServices.DllImport(_dllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
         public static extern void Adgraber_SetRecvByte(int nRecvByte);

@@ -44,7 +44,7 @@ namespace RennoRex
         /// <summary>
         /// Held for the whole SendOpticalData call, so concurrent sends are serialised.
         /// </summary>
-        public static readonly object obj = new object();
+        public static readonly object SendLock = new object();
         public static bool[] m_bChEnabled = new bool[m_nTotalChNum];
         /// <summary>
         /// Entries stay null until RCData_InitSystem fills them; RCData_SetMutilWaveInfo before
@@ -93,9 +93,9 @@ namespace RennoRex
         /// <summary>
         /// Guards the two version strings between the receive callback and RCData_GetVersion.
         /// </summary>
-        public static readonly object Lock1 = new object();
+        public static readonly object VersionLock = new object();
 
-        public static string m_strHardVersionVersion = "";
+        public static string m_strHardVersion = "";
         public static string m_strDllVersion = "";
 
         public static int m_nDelay = 1;

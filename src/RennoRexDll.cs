@@ -67,10 +67,10 @@ namespace RennoRex
 
         public static void RCData_GetVersion(ref string strdllVersion, ref string strHardVersion)
         {
-            lock (ParamManager.Lock1)
+            lock (ParamManager.VersionLock)
             {
                 strdllVersion = ParamManager.m_strDllVersion;
-                strHardVersion = ParamManager.m_strHardVersionVersion;
+                strHardVersion = ParamManager.m_strHardVersion;
             }
         }
 

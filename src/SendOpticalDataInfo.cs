@@ -17,7 +17,7 @@ namespace RennoRex
         /// </summary>
         public static int SendOpticalData()
         {
-            lock (ParamManager.obj)
+            lock (ParamManager.SendLock)
             {
                 //初始化参数
                 ParamManager.m_ntotal = 0;

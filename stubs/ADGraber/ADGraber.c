@@ -49,11 +49,11 @@ void Adgraber_SetfbgNum(int nfbgnum) { m_nFbgNum = nfbgnum; }
 void Adgraber_SetRecvByte(int nRecvByte) { m_nRecvByte = nRecvByte; }
 void Adgraber_Stop(void) { }
 
-void Adgraber_SetfbgAddre(int pp, int pos)
+void Adgraber_SetfbgAddre(int nPeakPos, int nIndex)
 {
-    if (pos >= 0 && pos < 20000)
+    if (nIndex >= 0 && nIndex < 20000)
     {
-        m_nFbgAddre[pos] = pp;
+        m_nFbgAddre[nIndex] = nPeakPos;
     }
 }
 
