@@ -4,7 +4,7 @@ using Xunit;
 namespace RennoRex.Tests
 {
     /// <summary>
-    /// One test a job (J1-J11), through RennoRexDll with the capture-card stand-in under it.
+    /// One test a job, through RennoRexDll with the capture-card stand-in under it.
     /// </summary>
     public class JobTests
     {
@@ -13,7 +13,7 @@ namespace RennoRex.Tests
         static readonly int[] m_nThreeRows = { 100, 125, 150 };
 
         [Fact]
-        public void J1_InitAndReleaseSetTheConnection()
+        public void InitAndReleaseSetTheConnection()
         {
             Assert.False(RennoRexDll.RCData_GetConnect());
             RennoRexDll.RCData_InitSystem();
@@ -23,7 +23,7 @@ namespace RennoRex.Tests
         }
 
         [Fact]
-        public void J2_TheLastRegisteredCallbacksAreCalled()
+        public void TheLastRegisteredCallbacksAreCalled()
         {
             using (Rig rig = new Rig(m_strThree))
             {
@@ -38,7 +38,7 @@ namespace RennoRex.Tests
         }
 
         [Fact]
-        public void J3_SweepRangeGivesSizeAndAxis()
+        public void SweepRangeGivesSizeAndAxis()
         {
             using (Rig rig = new Rig(null))
             {
@@ -65,7 +65,7 @@ namespace RennoRex.Tests
         }
 
         [Fact]
-        public void J4_SettingsReachTheCard()
+        public void SettingsReachTheCard()
         {
             using (Rig rig = new Rig(null))
             {
@@ -88,7 +88,7 @@ namespace RennoRex.Tests
         }
 
         [Fact]
-        public void J5_SendParamtoHardSendsTheFrame()
+        public void SendParamtoHardSendsTheFrame()
         {
             using (Rig rig = new Rig(null))
             {
@@ -102,7 +102,7 @@ namespace RennoRex.Tests
         }
 
         [Fact]
-        public void J6_VersionsAreReported()
+        public void VersionsAreReported()
         {
             using (Rig rig = new Rig(null))
             {
@@ -115,7 +115,7 @@ namespace RennoRex.Tests
         }
 
         [Fact]
-        public void J7_PositionsAreRunInTheGivenOrder()
+        public void PositionsAreRunInTheGivenOrder()
         {
             using (Rig rig = new Rig(m_strThree))
             {
@@ -126,7 +126,7 @@ namespace RennoRex.Tests
         }
 
         [Fact]
-        public void J8_CentrePointsSplitTheColumnsIntoBands()
+        public void CentrePointsSplitTheColumnsIntoBands()
         {
             using (Rig rig = new Rig("20:100,80:150"))
             {
@@ -142,7 +142,7 @@ namespace RennoRex.Tests
         }
 
         [Fact]
-        public void J9_CheckFindsTheGratings()
+        public void CheckFindsTheGratings()
         {
             using (Rig rig = new Rig(m_strThree))
             {
@@ -156,7 +156,7 @@ namespace RennoRex.Tests
         }
 
         [Fact]
-        public void J10_RunOnOneChannelFitsEachGrating()
+        public void RunOnOneChannelFitsEachGrating()
         {
             using (Rig rig = new Rig(m_strThree))
             {
@@ -171,7 +171,7 @@ namespace RennoRex.Tests
         }
 
         [Fact]
-        public void J11_RunOnEnabledChannelsReportsEach()
+        public void RunOnEnabledChannelsReportsEach()
         {
             using (Rig rig = new Rig(m_strThree))
             {
